@@ -1,11 +1,17 @@
 /*
- * Declares the update-check result, the install status sent with a check, and the exception for
- * update failures.
+ * Declares the manifest the update site answers with, the update-check result, the install status
+ * sent with a check, and the exception for update failures.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace Zenlenex.Updates;
+
+/// <summary>
+/// The site's answer to an update check: the current version, the links to its installer and its
+/// release notes, and the installer's published SHA-256.
+/// </summary>
+public sealed record UpdateManifest(string Version, string? Download, string? NotesUrl, string? Sha256);
 
 public sealed record UpdateCheckResult(UpdateManifest Manifest, bool UpdateAvailable, string? Error);
 
