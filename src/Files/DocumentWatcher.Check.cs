@@ -16,21 +16,21 @@ public sealed partial class DocumentWatcher
     private void Check(string path)
     {
         Entry? entry;
-        (DateTime, long)? stamp;
+        (DateTime, long)? known;
         lock (_lock)
         {
             if (!_files.TryGetValue(path, out entry)) return;
-            stamp = entry.Stamp;
+            known = entry.Stamp;
         }
 
+        (DateTime, long) stamp;
         string text;
         try
         {
             // A missing file throws on Length, so an editor's swap counts as a failed read.
             var info = new FileInfo(path);
-            var now = (info.LastWriteTimeUtc, info.Length);
-            if (now == stamp) return;
-            stamp = now;
+            stamp = (info.LastWriteTimeUtc, info.Length);
+            if (stamp == known) return;
             text = File.ReadAllText(path);
         }
         catch
