@@ -36,7 +36,7 @@ internal static class MacOpenFiles
     [DllImport(ObjC)] private static extern IntPtr object_getClass(IntPtr obj);
     [DllImport(ObjC)] private static extern IntPtr objc_allocateClassPair(IntPtr superclass, string name, IntPtr extraBytes);
     [DllImport(ObjC)] private static extern void objc_registerClassPair(IntPtr cls);
-    [DllImport(ObjC)] private static extern bool class_addMethod(IntPtr cls, IntPtr sel, IntPtr imp, string types);
+    [DllImport(ObjC)] [return: MarshalAs(UnmanagedType.I1)] private static extern bool class_addMethod(IntPtr cls, IntPtr sel, IntPtr imp, string types);
     [DllImport(ObjC)] private static extern IntPtr class_replaceMethod(IntPtr cls, IntPtr sel, IntPtr imp, string types);
 
     /// <summary>
