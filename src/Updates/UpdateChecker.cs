@@ -2,9 +2,6 @@
  * Declares the manifest the update site answers with, the update-check result, the install status
  * sent with a check, and the exception for update failures.
  */
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace Zenlenex.Updates;
 
 /// <summary>
